@@ -1,0 +1,96 @@
+using BravaLor.Datasources.OutlookExporter.Exporter.Communication;
+using BravaLor.Datasources.OutlookExporter.NamedPipes.Interface;
+using BravaLor.Datasources.OutlookExporter.NamedPipes.Server;
+using BravaLor.Datasources.RUS2015.Support;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+
+namespace BravaLor.Datasources.OutlookExporter.Exporter
+{
+    /// <summary>
+    /// Listens on a separate pipe for events from the exporter and raises one typed event per
+    /// message kind.
+    /// </summary>
+    class OutlookExporterNamedPipeServer : NamedPipeServer
+    {
+        public event EventHandler<OutlookExporterAddressBooksCompletedEventArgs> OnAddressBooksCompleted;
+        public event EventHandler<OutlookExporterExportProgressEventArgs> OnExportProgress;
+        public event EventHandler<OutlookExporterExportCompletedEventArgs> OnExportCompleted;
+
+        public OutlookExporterNamedPipeServer() : base("OutlookExporterEvents20161208")
+        {
+            base.OnMessageReceived += OutlookExporterNamedPipeServer_OnMessageReceived;
+        }
+
+        /// <summary>
+        /// Every exception raised here is swallowed, so a bad message or an unknown event is
+        /// dropped silently.
+        /// </summary>
+        private void OutlookExporterNamedPipeServer_OnMessageReceived(object sender, MessageReceivedEventArgs e)
+        {
+            try
+            {
+                base.fireLog(DatasourceLogLevel.Verbose, $"Message received. message={e.Message}");
+
+                if (string.IsNullOrEmpty(e.Message))
+                    return;
+
+                // Each message is parsed twice: first the common fields to read Event, then again
+                // as the specific response type.
+                var evt = JsonConvert.DeserializeObject<OutlookExporterResponse>(e.Message);
+
+                switch (evt.Event)
+                {
+                    case OutlookExporterEventType.AddressBooksCompleted:
+                        var resp2 = JsonConvert.DeserializeObject<OutlookExporterAddressBooksCompletedResponse>(e.Message);
+                        fireAddressBooksCompleted(resp2.Id, resp2.AddressBooks);
+                        break;
+
+                    case OutlookExporterEventType.ExportProgress:
+                        var resp3 = JsonConvert.DeserializeObject<OutlookExporterExportProgressEvent>(e.Message);
+                        fireExportProgress(resp3.Id, resp3.Index, resp3.Total);
+                        break;
+                    
+                    case OutlookExporterEventType.ExportCompleted:
+                        var resp4 = JsonConvert.DeserializeObject<OutlookExporterExportCompletedEvent>(e.Message);
+                        fireExportCompleted(resp4.Id, resp4.ExportFile);
+                        break;
+
+                    // ExportFailed is parsed but raises no event, so waiting callers keep waiting
+                    // until their timeout.
+                    case OutlookExporterEventType.ExportFailed:
+                        var resp5 = JsonConvert.DeserializeObject<OutlookExporterExportFailedEvent>(e.Message);
+                        break;
+
+                    default:
+                        // This throw is caught by the handler's own catch below, so it never
+                        // leaves the method.
+                        throw new InvalidOperationException($"Received unknown communication from Outlook Exporter");
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        private void fireAddressBooksCompleted(string id, IEnumerable<AddressBook> addressBooks)
+        {
+            if (OnAddressBooksCompleted != null)
+                OnAddressBooksCompleted(this, new OutlookExporterAddressBooksCompletedEventArgs { Reference = id, AddressBooks = addressBooks });
+        }
+
+        private void fireExportProgress(string id, int index, int total)
+        {
+            if (OnExportProgress != null)
+                OnExportProgress(this, new OutlookExporterExportProgressEventArgs { Reference = id, Index = index, Total = total });
+        }
+
+        private void fireExportCompleted(string id, string exportFile)
+        {
+            if (OnExportCompleted != null)
+                OnExportCompleted(this, new OutlookExporterExportCompletedEventArgs { Reference = id, ExportFile = exportFile });
+
+        }
+    }
+}
