@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.ServiceProcess;
@@ -19,6 +20,7 @@ namespace VELVOVIK2017Service
         #region Public Stuff
         public RecognitionUpdateClientService()
         {
+            InitializeComponent();
             Initialize();
         }
         #endregion
@@ -76,6 +78,7 @@ namespace VELVOVIK2017Service
 
         protected void LogEventViewer(TLogLevelEnum aLevel, String aMessage)
         {
+            EventLog.WriteEntry(aMessage, aLevel == TLogLevelEnum.Error ? EventLogEntryType.Error : aLevel == TLogLevelEnum.Warning ? EventLogEntryType.Warning : EventLogEntryType.Information);
         }
         #endregion
 

@@ -159,7 +159,7 @@ namespace VELVOVIK2017
         /// existing file with that name. Hidden files and files that already end in ".gz" are not
         /// compressed.
         /// </summary>
-        protected string CompressFile(FileInfo aUncompressedFileInfo)
+        public string CompressFile(FileInfo aUncompressedFileInfo)
         {
             var lCompressedFilePath = aUncompressedFileInfo.FullName + ".gz";
 

@@ -243,14 +243,6 @@ namespace VELVOVIK2017DatasourceSuiteCRMOnline
                                                         homePhone, otherPhone, email, address, city,
                                                         country, organization, type));
                                                     aIndex++;
-                                                    if (aList.Count >= aRequestSize)
-                                                    {
-                                                        // This break leaves only the foreach. The page
-                                                        // number below still advances, and the do-while goes
-                                                        // on until finished is set.
-                                                        break;
-                                                    }
-
                                                 }
                                             }
                                         }
@@ -259,6 +251,12 @@ namespace VELVOVIK2017DatasourceSuiteCRMOnline
                                         // this method goes on from the following page and does not
                                         // start over.
                                         this._pageNumber++;
+                                        // The page is consumed whole; a full batch ends the call
+                                        // between pages, so it may hold more than aRequestSize rows.
+                                        if (aList.Count >= aRequestSize)
+                                        {
+                                            break;
+                                        }
                                     }
                                 }
                             }
