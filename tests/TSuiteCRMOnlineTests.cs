@@ -12,19 +12,10 @@ namespace Tests
         public void BatchesSmallerThanAPageLoseNoContact()
         {
             var lDatasource = new TDatasourceSuiteCRMOnline();
-            lDatasource.Initialize(TUpdateClientTests.SuiteCrmTask().DatasourceSettings, false);
-            var lIds = new List<string>();
-            var lRows = new List<string[]>();
-            bool lMore;
-            do
-            {
-                lRows.Clear();
-                lMore = lDatasource.ReadRows(2, lRows);
-                lIds.AddRange(lRows.Select(r => r[0]));
-            } while (lMore);
+            var lRows = TTestHelpers.ReadAll(lDatasource, TUpdateClientTests.SuiteCrmTask().DatasourceSettings, 2, new List<string>());
 
             Assert.False(lDatasource.Failed);
-            Assert.Equal(TUpdateClientTests.SuiteCrmIdsWithAPhone(), lIds);
+            Assert.Equal(TUpdateClientTests.SuiteCrmIdsWithAPhone(), lRows.Select(r => r[0]));
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using BravaLor.Datasource2;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -50,6 +51,21 @@ namespace Tests
             File.WriteAllText(Path.Combine(lDir, "TRUCS2017.json"), lSettings.ToString());
             Directory.SetCurrentDirectory(lDir);
             return lDir;
+        }
+
+        /// <summary>
+        /// Initializes the datasource and reads all its rows in batches of aRequestSize, as
+        /// TRUCS2017 does; its log lines go to aLog.
+        /// </summary>
+        public static List<string[]> ReadAll(TDatasourceBase aDatasource, string aSettings, int aRequestSize, List<string> aLog)
+        {
+            aDatasource.OnLog += (aSender, aArgs) => aLog.Add(aArgs.Message);
+            aDatasource.Initialize(aSettings, false);
+            var lRows = new List<string[]>();
+            while (aDatasource.ReadRows(aRequestSize, lRows))
+            {
+            }
+            return lRows;
         }
 
         public static string[] LiveRows(string aIntegrationGuid)

@@ -166,8 +166,8 @@ namespace ElreFen
                     foreach (JToken lRecord in lData["rows"])
                     {
                         // A contact gives at most two rows, one for the phone number and one for
-                        // the mobile number. They share identifier, name and type, but each has
-                        // its own label and pop-up URL.
+                        // the mobile number. They share identifier, name, type and the pop-up URL
+                        // of the contact, but each has its own label.
                         lWork.Clear();
                         try
                         {
@@ -207,7 +207,7 @@ namespace ElreFen
                                 {
                                     lWork[2] = lUnchangedPhNo;
                                     lWork[3] = "phone_number";
-                                    lWork[5] = MakePopupUrl(mSettings.Url, lRecord["contact_id"].ToString(), "phone_number");
+                                    lWork[5] = MakePopupUrl(mSettings.Url, "Contacts", lRecord["contact_id"].ToString());
                                     aList.Add(lWork.Select(d => d.Trim()).ToArray());
                                 }
                             }
@@ -221,7 +221,7 @@ namespace ElreFen
                                 {
                                     lWork[2] = lUnchangedMoNo;
                                     lWork[3] = "mobile_number";
-                                    lWork[5] = MakePopupUrl(mSettings.Url, lRecord["contact_id"].ToString(), "mobile_number");
+                                    lWork[5] = MakePopupUrl(mSettings.Url, "Contacts", lRecord["contact_id"].ToString());
                                     aList.Add(lWork.Select(d => d.Trim()).ToArray());
                                 }
                             }
@@ -300,7 +300,7 @@ namespace ElreFen
                                 {
                                     lWork[2] = lUnchangedPhNo;
                                     lWork[3] = "phone_number";
-                                    lWork[5] = MakePopupUrl(mSettings.Url, lRecord["lead_id"].ToString(), "phone_number");
+                                    lWork[5] = MakePopupUrl(mSettings.Url, "Leads", lRecord["lead_id"].ToString());
                                     aList.Add(lWork.Select(d => d.Trim()).ToArray());
                                 }
                             }
@@ -314,7 +314,7 @@ namespace ElreFen
                                 {
                                     lWork[2] = lUnchangedMoNo;
                                     lWork[3] = "mobile_number";
-                                    lWork[5] = MakePopupUrl(mSettings.Url, lRecord["lead_id"].ToString(), "mobile_number");
+                                    lWork[5] = MakePopupUrl(mSettings.Url, "Leads", lRecord["lead_id"].ToString());
                                     aList.Add(lWork.Select(d => d.Trim()).ToArray());
                                 }
                             }
@@ -545,6 +545,7 @@ namespace ElreFen
             catch (Exception exc)
             {
                 string lText = string.Format("Fuse5 Api Request {0} index={1} requestsize={2} throws Exception with message=\"{3}\"", aApiCall, aIndex.ToString(), aRequestSize.ToString(), exc.Message);
+                FireLogEvent(TDatasourceLogLevelEnum.tdlError, lText);
                 Failed = true;
             }
             return null;

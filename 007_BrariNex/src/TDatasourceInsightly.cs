@@ -505,8 +505,9 @@ namespace BrariNex
 
             try
             {
-                // The response is never read or disposed; only success or failure matters.
-                var response = request.GetResponse();
+                // Only success or failure matters; the response is closed at once so that its
+                // connection is free for the requests that follow.
+                request.GetResponse().Close();
             }
             catch (WebException we)
             {

@@ -19,6 +19,9 @@ namespace Servers
         {
             var lListener = new HttpListener();
             lListener.Prefixes.Add(cPrefix);
+            // Requests through the TLS front keep the host names the code calls.
+            lListener.Prefixes.Add("http://localhost:8480/");
+            lListener.Prefixes.Add("http://api.insightly.com:8480/");
             lListener.Start();
             Console.WriteLine("Stand-ins listening on " + cPrefix + " (data: " + Path.Combine(StubsDir, "data") + ")");
             while (true)
@@ -35,6 +38,10 @@ namespace Servers
             {
                 if (lPath.StartsWith("/IntegrationApi/"))
                     IntegrationApi.Handle(aContext, lPath.Substring("/IntegrationApi/".Length));
+                else if (lPath == "/f5api/")
+                    Fuse5.Handle(aContext);
+                else if (lPath.StartsWith("/v3.0/"))
+                    Insightly.Handle(aContext, lPath.Substring("/v3.0/".Length));
                 else if (lPath.StartsWith("/suitecrm/"))
                     SuiteCrm.Handle(aContext, lPath.Substring("/suitecrm/".Length));
                 else
@@ -64,6 +71,7 @@ namespace Servers
         {
             var lBytes = Encoding.UTF8.GetBytes(aBody);
             aContext.Response.StatusCode = aStatus;
+            aContext.Response.KeepAlive = false;
             aContext.Response.ContentType = aContentType + "; charset=utf-8";
             aContext.Response.ContentLength64 = lBytes.Length;
             aContext.Response.OutputStream.Write(lBytes, 0, lBytes.Length);

@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BrariNex;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Insightly through the stand-in behind the TLS front and the hosts line (stubs/start).
+    /// </summary>
+    public class TInsightlyTests
+    {
+        [Fact]
+        public void ImportReadsContactsThenOrganisationsThenLeadsWithAPhone()
+        {
+            var lDatasource = new TDatasourceInsightly();
+            var lRows = TTestHelpers.ReadAll(lDatasource, "{\"apiKey\":\"insightly-api-key\"}", 500, new List<string>());
+
+            Assert.Equal(new[] { "1001 Contact", "1003 Contact", "2001 Organisation", "3001 Lead" }, lRows.Select(r => r[0] + " " + r[8]));
+        }
+
+        [Fact]
+        public void AWrongApiKeyFailsAtInitialize()
+        {
+            Assert.Throws<ArgumentException>(() => TTestHelpers.ReadAll(new TDatasourceInsightly(), "{\"apiKey\":\"wrong-key\"}", 500, new List<string>()));
+        }
+    }
+}
