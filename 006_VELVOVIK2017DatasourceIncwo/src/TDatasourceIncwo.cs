@@ -42,9 +42,10 @@ namespace VELVOVIK2017DatasourceIncwo
                     return false;
                 try
                 {
-                    // Called on every batch, so contactIDs is rebuilt each time while
-                    // _contactCounter keeps its value from the previous batch.
-                    getContactIDs();
+                    // Fetched once, on the first batch; _contactCounter then walks through the
+                    // list across batches.
+                    if (contactIDs == null)
+                        getContactIDs();
                 }
                 catch (Exception e)
                 {
@@ -143,11 +144,6 @@ namespace VELVOVIK2017DatasourceIncwo
                                         {
                                             aList.Add(ContactRecords(id, fullname, phonenumber, type, email, address1, address2, city, country, organization));
                                             aIndex++;
-                                            // Returning here leaves _contactCounter on the current
-                                            // contact, so the next batch fetches it again and
-                                            // re-adds its numbers from the first one onward.
-                                            if (aList.Count >= aRequestSize)
-                                                return true;
                                         }
                                     }
                                 }
@@ -159,6 +155,10 @@ namespace VELVOVIK2017DatasourceIncwo
                         // Reached after all of a contact's numbers were added, or when the request
                         // returned null, in which case that contact is skipped without a row.
                         _contactCounter++; // For next batch.
+                        // A batch ends only between contacts, so it may hold more than
+                        // aRequestSize rows.
+                        if (aList.Count >= aRequestSize)
+                            return true;
                     } while (_contactCounter < contactIDs.Count);
                 }
                 catch (Exception e)
@@ -277,8 +277,7 @@ namespace VELVOVIK2017DatasourceIncwo
             contactIDs = new List<string>();
             int pages = 1;
             do {
-                // _pageCounter is a field and is never reset here, so each call starts at the page
-                // after the last one fetched, not at page 1.
+                // Runs once per import, so _pageCounter starts at page 1.
                 WebResponse response = incwoWebRequest(mSettings.ServerAddress + "/contacts.xml?page=" + _pageCounter);
                 if (response != null)
                 {
@@ -286,13 +285,11 @@ namespace VELVOVIK2017DatasourceIncwo
                     {
                         XDocument xdoc = XDocument.Load(stream);
                         var contactids = xdoc.Element("contacts").Elements("contact").Select(x => x.Element("id").Value);
-                        // Each page replaces the list instead of adding to it, so after the loop
-                        // contactIDs holds only the IDs of the last page fetched.
-                        contactIDs = contactids.ToList<string>();
+                        // The IDs of every page are collected.
+                        contactIDs.AddRange(contactids);
                         if(_pageCounter == 1)
                         {
-                            // The total page count is read only on the first page; later calls
-                            // keep pages at 1, so they fetch exactly one page each.
+                            // The total page count is read from the first page.
                             pages = (int)xdoc.Element("contacts").Elements("pagination").Select(c => c).Single().Element("total_pages");
                         }
                     }
@@ -304,7 +301,7 @@ namespace VELVOVIK2017DatasourceIncwo
                     // incwoWebRequest; the caller catches this and abandons the import.
                     throw new System.ArgumentException("Unable to get contact IDs.");
                 }
-            } while (_pageCounter < pages);
+            } while (_pageCounter <= pages);
         }
 
         /// <summary>
