@@ -42,6 +42,8 @@ namespace Servers
                     Fuse5.Handle(aContext);
                 else if (lPath.StartsWith("/v3.0/"))
                     Insightly.Handle(aContext, lPath.Substring("/v3.0/".Length));
+                else if (lPath == "/perfectview/")
+                    PerfectView.Handle(aContext);
                 else if (lPath.StartsWith("/incwo/"))
                     Incwo.Handle(aContext, lPath.Substring("/incwo/".Length));
                 else if (lPath.StartsWith("/suitecrm/"))

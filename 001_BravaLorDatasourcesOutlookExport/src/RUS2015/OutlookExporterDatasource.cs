@@ -1,5 +1,6 @@
 using BravaLor.Datasources.OutlookExporter.Exporter;
 using BravaLor.Datasources.OutlookExporter.RUS2015.Support;
+using BravaLor.Datasources.RUS2015.Events;
 using BravaLor.Datasources.RUS2015.Support;
 using BravaLor.Datasources.TextFile.RUS2015;
 using Newtonsoft.Json;
@@ -32,6 +33,8 @@ namespace BravaLor.Datasources.OutlookExporter.RUS2015
                 case OutlookExporterGetInfoResource.AddressBooks:
                     exporter = new OutlookExporterService();
                     exporter.OnExportProgress += Exporter_OnExportProgress;
+                    exporter.LogLevel = LogLevel;
+                    exporter.OnLog += Exporter_OnLog;
                     // A fresh reference is created for each request and travels with every message
                     // sent to the exporter for it.
                     reference = Guid.NewGuid().ToString();
@@ -55,6 +58,8 @@ namespace BravaLor.Datasources.OutlookExporter.RUS2015
 
             exporter = new OutlookExporterService();
             exporter.OnExportProgress += Exporter_OnExportProgress;
+            exporter.LogLevel = LogLevel;
+            exporter.OnLog += Exporter_OnLog;
             reference = Guid.NewGuid().ToString();
             return JsonDatasourceSettings;
         }
@@ -123,6 +128,11 @@ namespace BravaLor.Datasources.OutlookExporter.RUS2015
                     fireLog(DatasourceLogLevel.Warning, $"Unable to remove temporary file {exportfile}");
                 }
             }
+        }
+
+        private void Exporter_OnLog(object sender, DatasourceLogEventArgs e)
+        {
+            fireLog(e.Level, e.Message);
         }
 
         private void Exporter_OnExportProgress(object sender, OutlookExporterService.OutlookExportProgressEventArgs e)

@@ -72,6 +72,7 @@ namespace BravaLor.Datasources.PerfectViewOnline.RUS2015
 
             _settings = Settings;
             _pvApi = new PerfectView();
+            _pvApi.Url = _settings.ApiUrl;
             _pvApiCredentials = new ApiCredentials();
             // Each of the three ids must parse as a Guid; a malformed value throws FormatException
             // here.
