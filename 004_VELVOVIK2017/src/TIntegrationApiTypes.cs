@@ -14,7 +14,6 @@ namespace VELVOVIK2017
 
     public enum TIntegrationApiStatusEnum
     {
-        Queued,
         ReadingDatasource,
         AddingNewRecords,
         DeletingOldRecords,

@@ -33,7 +33,6 @@ namespace BravaLor.Datasource2
         public event EventHandler<TDatasourceProgressInfoEventArgs> OnProgressInfo;
 
         public bool Failed { get; protected set; }
-        public bool FullImport { get; private set; }
         public int? Total { get; private set; }
         public IList<TDatasourceField> Fields { get { return mFields; } }
 
@@ -59,7 +58,6 @@ namespace BravaLor.Datasource2
 
         protected virtual void InitializeDatasource(string aJsonDatasourceSettings, bool aFullImport)
         {
-            FullImport = aFullImport;
         }
 
         protected abstract void CreateDatasourceFields();

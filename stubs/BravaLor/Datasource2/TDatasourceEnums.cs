@@ -44,8 +44,6 @@ namespace BravaLor.Datasource2
 
     public enum TDatasourceStatusEnum
     {
-        InProgress,
-        Completed,
-        Failed
+        InProgress
     }
 }
