@@ -177,9 +177,9 @@ namespace VELVOVIK2017
                         using (GZipStream lCompressionStream = new GZipStream(lTargetFileStream, CompressionMode.Compress))
                         {
                             lSourceFileStream.CopyTo(lCompressionStream);
-
-                            FireLogEvent(TLogLevelEnum.Debug, String.Format("Compressed {0} from {1} to {2} bytes.", aUncompressedFileInfo.Name, aUncompressedFileInfo.Length.ToString(), lTargetFileStream.Length.ToString()));
                         }
+
+                        FireLogEvent(TLogLevelEnum.Debug, String.Format("Compressed {0} from {1} to {2} bytes.", aUncompressedFileInfo.Name, aUncompressedFileInfo.Length.ToString(), new FileInfo(lCompressedFilePath).Length.ToString()));
                     }
                 }
             }

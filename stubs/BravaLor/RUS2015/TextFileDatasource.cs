@@ -41,7 +41,7 @@ namespace BravaLor.Datasources.TextFile.RUS2015
             string line;
             while (rows.Count < Portion && (line = reader.ReadLine()) != null)
             {
-                rows.Add(splitLine(line));
+                rows.Add(line.Split(textFileSettings.Delimiter));
             }
             if (reader.Peek() < 0)
             {
@@ -49,38 +49,6 @@ namespace BravaLor.Datasources.TextFile.RUS2015
                 reader.Dispose();
             }
             return rows;
-        }
-
-        /// <summary>
-        /// With bracket pair detection a value in double quotes is kept whole, delimiters inside it
-        /// included, and a doubled quote in it stands for one quote.
-        /// </summary>
-        private string[] splitLine(string line)
-        {
-            if (textFileSettings.BracketPairDetectionDisabled)
-                return line.Split(textFileSettings.Delimiter);
-            var values = new List<string>();
-            var value = new StringBuilder();
-            var quoted = false;
-            for (int i = 0; i < line.Length; i++)
-            {
-                if (line[i] == '"' && quoted && i + 1 < line.Length && line[i + 1] == '"')
-                {
-                    value.Append('"');
-                    i++;
-                }
-                else if (line[i] == '"')
-                    quoted = !quoted;
-                else if (line[i] == textFileSettings.Delimiter && !quoted)
-                {
-                    values.Add(value.ToString());
-                    value.Clear();
-                }
-                else
-                    value.Append(line[i]);
-            }
-            values.Add(value.ToString());
-            return values.ToArray();
         }
     }
 }
