@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using BravaLor.Datasources.OutlookExporter.Exporter;
 using BravaLor.Datasources.OutlookExporter.RUS2015;
 using BravaLor.Datasources.PerfectViewOnline.RUS2015;
 using BravaLor.Datasources.RUS2015.Interface;
+using BravaLor.Datasources.RUS2015.Support;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -77,7 +79,7 @@ namespace Tests
         }
 
         [Fact]
-        public void OutlookTakesTheOldTabSeparatedAddressBookSettingAndAnswersUnknownGetInfo()
+        public void OutlookTakesTheOldTabSeparatedAddressBookSettingAnswersUnknownGetInfoAndTypesFullNameAsText()
         {
             IDatasource lDatasource = new OutlookExporterDatasource();
             lDatasource.Initialize("{\"AddressBookEntryIdsDelimited\":\"book-1\\tbook-2\"}", true);
@@ -85,6 +87,18 @@ namespace Tests
             var lSettings = typeof(OutlookExporterDatasource).GetField("settings", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(lDatasource);
             Assert.Equal(new[] { "book-1", "book-2" }, (string[])lSettings.GetType().GetProperty("AddressBookEntryIds").GetValue(lSettings));
             Assert.Equal("Unknown GetInfo request.", lDatasource.GetInfo("{\"Resource\":1}"));
+            Assert.Equal(DatasourceFieldType.String, lDatasource.AutoCreateFields().Single(f => f.FieldLabel == "FullName").FieldType);
+        }
+
+        [Fact]
+        public void OutlookPipeClientAnswersAMessageItCannotSendAsFailed()
+        {
+            var lClient = new OutlookExporterNamedPipeClient();
+            lClient.Start(); // no exporter: the connect times out
+
+            var lSend = lClient.SendMessage("{}");
+            Assert.True(lSend.Wait(5000));
+            Assert.False(lSend.Result.IsSuccess);
         }
     }
 }

@@ -17,6 +17,7 @@ namespace BravaLor.Datasources.OutlookExporter.Exporter
         public event EventHandler<OutlookExporterAddressBooksCompletedEventArgs> OnAddressBooksCompleted;
         public event EventHandler<OutlookExporterExportProgressEventArgs> OnExportProgress;
         public event EventHandler<OutlookExporterExportCompletedEventArgs> OnExportCompleted;
+        public event EventHandler<OutlookExporterExportFailedEventArgs> OnExportFailed;
 
         public OutlookExporterNamedPipeServer() : base("OutlookExporterEvents20161208")
         {
@@ -57,10 +58,9 @@ namespace BravaLor.Datasources.OutlookExporter.Exporter
                         fireExportCompleted(resp4.Id, resp4.ExportFile);
                         break;
 
-                    // ExportFailed is parsed but raises no event, so waiting callers keep waiting
-                    // until their timeout.
                     case OutlookExporterEventType.ExportFailed:
                         var resp5 = JsonConvert.DeserializeObject<OutlookExporterExportFailedEvent>(e.Message);
+                        fireExportFailed(resp5.Id, resp5.FailReason);
                         break;
 
                     default:
@@ -91,6 +91,12 @@ namespace BravaLor.Datasources.OutlookExporter.Exporter
             if (OnExportCompleted != null)
                 OnExportCompleted(this, new OutlookExporterExportCompletedEventArgs { Reference = id, ExportFile = exportFile });
 
+        }
+
+        private void fireExportFailed(string id, string failReason)
+        {
+            if (OnExportFailed != null)
+                OnExportFailed(this, new OutlookExporterExportFailedEventArgs { Reference = id, FailReason = failReason });
         }
     }
 }

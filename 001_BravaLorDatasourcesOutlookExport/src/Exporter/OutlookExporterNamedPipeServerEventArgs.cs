@@ -22,6 +22,11 @@ namespace BravaLor.Datasources.OutlookExporter.Exporter
         public string ExportFile { get; set; }
     }
 
+    public class OutlookExporterExportFailedEventArgs : OutlookExporterEventArgs
+    {
+        public string FailReason { get; set; }
+    }
+
     /// <summary>
     /// Index and Total are passed through from the exporter message without checks.
     /// </summary>

@@ -4,6 +4,7 @@ using BravaLor.Datasources.RUS2015.Events;
 using BravaLor.Datasources.RUS2015.Exceptions;
 using BravaLor.Datasources.RUS2015.Support;
 using Microsoft.Win32.SafeHandles;
+using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -45,13 +46,14 @@ namespace BravaLor.Datasources.OutlookExporter.Exporter
         private OutlookExporterNamedPipeServer events;
         private IEnumerable<AddressBook> addressBooks;
         private string exportFile;
+        private string exportFailReason;
         private DateTime timeOut;
 
         private bool disposed;
 
         /// <summary>
         /// Blocks the caller; a failure or timeout is rethrown as InvalidOperationException
-        /// carrying only the outer message.
+        /// carrying the worker's message and exception.
         /// </summary>
         public IEnumerable<AddressBook> GetAddressBooks(string Reference)
         {
@@ -64,13 +66,13 @@ namespace BravaLor.Datasources.OutlookExporter.Exporter
                 // Pipes are closed on failure here, because the worker task exits on a throw
                 // before reaching its own cleanup.
                 finalizeOutlookExporterCommunication();
-                throw new InvalidOperationException(ex.Message);
+                throw new InvalidOperationException(ex.InnerException.Message, ex.InnerException);
             }
         }
 
         public string ExportToFile(string Reference, string[] AddressBookEntryIds, int ReturnSize)
         {
-            this.fireLog(DatasourceLogLevel.Verbose, $@"ExportData  Reference=""{Reference}"", AddressBookEntryIds=""{AddressBookEntryIds}"", ReturnSize={ReturnSize}");
+            this.fireLog(DatasourceLogLevel.Verbose, $@"ExportData  Reference=""{Reference}"", AddressBookEntryIds=""{JsonConvert.SerializeObject(AddressBookEntryIds)}"", ReturnSize={ReturnSize}");
             try
             {
                 return exportToFileAsync(Reference, AddressBookEntryIds, ReturnSize).Result;
@@ -78,7 +80,7 @@ namespace BravaLor.Datasources.OutlookExporter.Exporter
             catch (AggregateException ex)
             {
                 finalizeOutlookExporterCommunication();
-                throw new InvalidOperationException(ex.Message);
+                throw new InvalidOperationException(ex.InnerException.Message, ex.InnerException);
             }
         }
 
@@ -99,6 +101,7 @@ namespace BravaLor.Datasources.OutlookExporter.Exporter
             events.OnAddressBooksCompleted += events_OnAddressBooksCompleted;
             events.OnExportProgress += events_OnExportProgress;
             events.OnExportCompleted += events_OnExportCompleted;
+            events.OnExportFailed += events_OnExportFailed;
             events.Start();
         }
 
@@ -112,6 +115,7 @@ namespace BravaLor.Datasources.OutlookExporter.Exporter
             events.OnAddressBooksCompleted -= events_OnAddressBooksCompleted;
             events.OnExportProgress -= events_OnExportProgress;
             events.OnExportCompleted -= events_OnExportCompleted;
+            events.OnExportFailed -= events_OnExportFailed;
         }
 
         private Task<IEnumerable<AddressBook>> getAddressBooksAsync(string Reference)
@@ -145,12 +149,16 @@ namespace BravaLor.Datasources.OutlookExporter.Exporter
             return Task.Factory.StartNew(() =>
             {
                 exportFile = null;
+                exportFailReason = null;
                 initializeOutlookExporterCommunication();
                 client.ExportData(Reference, AddressBookEntryIds, ReturnSize);
                 setTimeOut();
 
                 while (exportFile == null)
                 {
+                    if (exportFailReason != null)
+                        throw new DatasourceException($"Outlook Exporter failed to create export. {exportFailReason}");
+
                     if (DateTime.Now > timeOut)
                         throw new DatasourceException($"Outlook Exporter timed out. Failed to create export");
 
@@ -199,6 +207,12 @@ namespace BravaLor.Datasources.OutlookExporter.Exporter
             // A null ExportFile leaves the loop waiting until it times out.
             exportFile = e.ExportFile;
             fireExportCompleted(e.Reference, e.ExportFile);
+        }
+
+        private void events_OnExportFailed(object sender, OutlookExporterExportFailedEventArgs e)
+        {
+            // Assigning this field ends the polling loop in exportToFileAsync with the reason.
+            exportFailReason = e.FailReason;
         }
 
         private void fireAddressBooks(string reference, IEnumerable<AddressBook> addressBooks)

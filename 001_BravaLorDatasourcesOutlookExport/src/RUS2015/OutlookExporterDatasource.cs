@@ -154,7 +154,7 @@ namespace BravaLor.Datasources.OutlookExporter.RUS2015
                 new DatasourceField() { Identifier = "3", FieldLabel= "CompanyName", FieldType=DatasourceFieldType.String },
                 new DatasourceField() { Identifier = "4", FieldLabel= "Email1Address", FieldType=DatasourceFieldType.String },
                 new DatasourceField() { Identifier = "5", FieldLabel= "FirstName", FieldType=DatasourceFieldType.String },
-                new DatasourceField() { Identifier = "6", FieldLabel= "FullName", FieldType=DatasourceFieldType.Date },
+                new DatasourceField() { Identifier = "6", FieldLabel= "FullName", FieldType=DatasourceFieldType.String },
                 new DatasourceField() { Identifier = "7", FieldLabel= "Home2TelephoneNumber", FieldType=DatasourceFieldType.Number },
                 new DatasourceField() { Identifier = "8", FieldLabel= "HomeTelephoneNumber", FieldType=DatasourceFieldType.Number },
                 new DatasourceField() { Identifier = "9", FieldLabel= "LastName", FieldType=DatasourceFieldType.String },

@@ -55,6 +55,10 @@ namespace BravaLor.Datasources.OutlookExporter.NamedPipes.Client
                             }
                         }, null);
                 }
+                else
+                {
+                    taskCompletionSource.SetResult(new TaskResult {IsSuccess = false});
+                }
                
                 return taskCompletionSource.Task;
             }

@@ -99,7 +99,7 @@ namespace BravaLor.Datasources.OutlookExporter.NamedPipes.Server
             }
             finally
             {
-                _pipeServer.Close();
+                _pipeServer?.Close();
 
                 fireServerStopped();
             }
@@ -151,40 +151,47 @@ namespace BravaLor.Datasources.OutlookExporter.NamedPipes.Server
 
         private void EndReadCallBack(IAsyncResult result)
         {
-            var bytesRead = _pipeServer.EndRead(result);
-
-            if (bytesRead > 0)
+            try
             {
-                var info = (Info) result.AsyncState;
+                var bytesRead = _pipeServer.EndRead(result);
 
-                info.StringBuilder.Append(Encoding.Unicode.GetString(info.Buffer, 0, bytesRead));
-
-                if (!_pipeServer.IsMessageComplete)
+                if (bytesRead > 0)
                 {
-                    BeginRead(info);
-                    return;
-                }
+                    var info = (Info) result.AsyncState;
 
-                var message = info.StringBuilder.ToString().TrimEnd(new []{'\0'});
-                fireMessageReceived(message);
-                
-                _pipeServer.Disconnect();
-                _pipeServer.BeginWaitForConnection(WaitForConnectionCallBack, null);
-            }
-            else
-            {
-                if (!_isStopping)
-                {
-                    lock (_lockingObject)
+                    info.StringBuilder.Append(Encoding.Unicode.GetString(info.Buffer, 0, bytesRead));
+
+                    if (!_pipeServer.IsMessageComplete)
                     {
-                        if (!_isStopping)
+                        BeginRead(info);
+                        return;
+                    }
+
+                    var message = info.StringBuilder.ToString().TrimEnd(new []{'\0'});
+                    fireMessageReceived(message);
+                
+                    _pipeServer.Disconnect();
+                    _pipeServer.BeginWaitForConnection(WaitForConnectionCallBack, null);
+                }
+                else
+                {
+                    if (!_isStopping)
+                    {
+                        lock (_lockingObject)
                         {
-                            fireClientDisconnected();
-                            _pipeServer.Disconnect();
-                            _pipeServer.BeginWaitForConnection(WaitForConnectionCallBack, null);
+                            if (!_isStopping)
+                            {
+                                fireClientDisconnected();
+                                _pipeServer.Disconnect();
+                                _pipeServer.BeginWaitForConnection(WaitForConnectionCallBack, null);
+                            }
                         }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                fireLog(DatasourceLogLevel.Error, "Exception:  " + ex.Message);
             }
         }
 
