@@ -38,7 +38,7 @@ namespace Tests
         }
 
         [Fact]
-        public void PerfectViewImportGivesOneRecordPerNonFaxNumberOfEveryRelationOnEveryPage()
+        public void PerfectViewImportGivesOneRecordPerNonFaxNumberOfEveryRelationOnEveryPageOfEveryPass()
         {
             IDatasource lDatasource = new PerfectViewOnlineSimpleDatasource();
             var lRecords = ReadAll(lDatasource, PerfectViewSettings().ToString(), 20);
@@ -54,6 +54,9 @@ namespace Tests
             // Only the first Relationship number names the relation.
             Assert.All(lRecords.Where(r => r.Identifier.EndsWith("03")), r => Assert.Equal("Hollands Glorie Import (Inkoop)", r.DisplayName));
             Assert.Equal(new[] { "DisplayName", "Identifier", "PhoneLabel", "PhoneNumber", "PopUpUri", "Type" }, lDatasource.AutoCreateFields().Select(f => f.Identifier).OrderBy(i => i));
+            Assert.Equal(DatasourceFieldType.Number, lDatasource.AutoCreateFields().Single(f => f.Identifier == "PhoneNumber").FieldType);
+            // A second read pass starts again at the first page.
+            Assert.Equal(58, ReadAll(lDatasource, PerfectViewSettings().ToString(), 20).Count);
         }
 
         [Theory]

@@ -25,7 +25,7 @@ namespace BravaLor.Datasources.PerfectViewOnline.RUS2015
         bool _finishedReadingEndpoint;
         /// <summary>
         /// Pages are numbered from 1 and only advance after a non-empty page, so the next read
-        /// continues where the last stopped.
+        /// of a pass continues where the last stopped.
         /// </summary>
         short _pagingPage = 1;
         int _progress;
@@ -91,6 +91,7 @@ namespace BravaLor.Datasources.PerfectViewOnline.RUS2015
         {
             _unprocessedData = new List<TelephoneBookEntry>();
             _progress = 0;
+            _pagingPage = 1;
             _finishedReadingEndpoint = false;
             _finishedDownloading = false;
 

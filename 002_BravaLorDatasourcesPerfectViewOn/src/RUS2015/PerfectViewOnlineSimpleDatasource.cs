@@ -136,7 +136,7 @@ namespace BravaLor.Datasources.PerfectViewOnline.RUS2015
             // DisplayName is the key field, so records sharing a contact share the key.
             datasourceFields.Add(new DatasourceField { Identifier = constDisplayName, FieldLabel = constDisplayName, FieldType = DatasourceFieldType.Key });
             datasourceFields.Add(new DatasourceField { Identifier = constType, FieldLabel = constType, FieldType = DatasourceFieldType.String });
-            datasourceFields.Add(new DatasourceField { Identifier = constPhoneNumber, FieldLabel = constPhoneNumber, FieldType = DatasourceFieldType.Int });
+            datasourceFields.Add(new DatasourceField { Identifier = constPhoneNumber, FieldLabel = constPhoneNumber, FieldType = DatasourceFieldType.Number });
             datasourceFields.Add(new DatasourceField { Identifier = constPhoneLabel, FieldLabel = constPhoneLabel, FieldType = DatasourceFieldType.String });
             datasourceFields.Add(new DatasourceField { Identifier = constPopUpUri, FieldLabel = constPopUpUri, FieldType = DatasourceFieldType.HyperLink });
 
