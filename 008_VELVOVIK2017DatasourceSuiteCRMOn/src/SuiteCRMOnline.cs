@@ -186,7 +186,7 @@ namespace VELVOVIK2017DatasourceSuiteCRMOnline
                                               "&page[size]=500"))
                         {
                             // A null response, after failed sign-ins or a non-401 error, ends
-                            // paging without marking the import as failed.
+                            // paging and marks the import as failed.
                             if (aListResponse != null)
                             {
                                 using (StreamReader aListStream = new StreamReader(aListResponse.GetResponseStream()))
@@ -263,6 +263,7 @@ namespace VELVOVIK2017DatasourceSuiteCRMOnline
                             else
                             {
                                 finished = true;
+                                Failed = true;
                             }
                         }
 
@@ -547,9 +548,10 @@ namespace VELVOVIK2017DatasourceSuiteCRMOnline
                     else
                     {
                         // Any status other than 401 is not retried. The method returns null, and
-                        // the caller takes that as the end of the data.
+                        // the caller marks the import as failed.
                         success = false;
                     }
+                    httpResponse.Close();
                 }
             } while (success);
             return webResponse;
