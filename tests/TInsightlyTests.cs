@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using BrariNex;
 using Xunit;
 
@@ -18,6 +19,21 @@ namespace Tests
             var lRows = TTestHelpers.ReadAll(lDatasource, "{\"apiKey\":\"insightly-api-key\"}", 500, new List<string>());
 
             Assert.Equal(new[] { "1001 Contact", "1003 Contact", "2001 Organisation", "3001 Lead" }, lRows.Select(r => r[0] + " " + r[8]));
+        }
+
+        [Fact]
+        public void AFailedPageRequestFailsTheImport()
+        {
+            var lDatasource = new TDatasourceInsightly();
+            lDatasource.Initialize("{\"apiKey\":\"insightly-api-key\"}", false);
+            // From here on the pages are refused, as on a time-out or a rate limit.
+            typeof(TDatasourceInsightly).GetField("encodedApiKey", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(lDatasource, "refused");
+            var lRows = new List<string[]>();
+            while (lDatasource.ReadRows(500, lRows))
+            {
+            }
+
+            Assert.True(lDatasource.Failed);
         }
 
         [Fact]

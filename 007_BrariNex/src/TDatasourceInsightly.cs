@@ -54,8 +54,8 @@ namespace BrariNex
             }
             catch (Exception ex)
             {
-                // Any failure, including a failed request, ends this kind for the rest of the
-                // import, and the loop moves on to the next kind instead of retrying.
+                // Any failure ends this kind for the rest of the import, and the loop moves on to
+                // the next kind instead of retrying; a failed request also fails the import.
                 FireLogEvent(TDatasourceLogLevelEnum.Error, "Error querying Contacts: " + ex.Message);
                 _finishedContacts = true;
             }
@@ -103,8 +103,8 @@ namespace BrariNex
         protected void AddDatasourceRowsContacts(List<string[]> aList)
         {
             string address_url = "https://api.insightly.com/v3.0/Contacts?skip=" + _contactsToSkip + "&top=" + _responseSize;
-            // GetWebResponse returns null when the request fails, and the next line then throws;
-            // AddDatasourceRows catches that and finishes contacts.
+            // GetWebResponse fails the import and returns null when the request fails, and the next
+            // line then throws; AddDatasourceRows catches that and finishes contacts.
             WebResponse address_response = GetWebResponse(address_url);
 
             using (Stream response = address_response.GetResponseStream())
@@ -519,8 +519,8 @@ namespace BrariNex
         }
 
         /// <summary>
-        /// Failures are logged and return null instead of throwing. aRetries is not used, so each
-        /// request is tried only once.
+        /// Failures are logged, fail the import and return null instead of throwing. aRetries is
+        /// not used, so each request is tried only once.
         /// </summary>
         protected WebResponse GetWebResponse(string aUrl, int aRetries = 3)
         {
@@ -539,6 +539,7 @@ namespace BrariNex
                 FireLogEvent(TDatasourceLogLevelEnum.Error, string.Format("WebException: {0}", we.Message));
                 var errorResponse = we.Response as HttpWebResponse;
                 FireLogEvent(TDatasourceLogLevelEnum.Debug, string.Format("Http Status Code: {0}", errorResponse?.StatusCode));
+                Failed = true;
             }
 
             return response;
