@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using VELVOVIK2017DatasourceIncwo;
@@ -48,6 +49,19 @@ namespace Tests
             Assert.Equal(new[] { "", "", "", "", "" }, lRows["505"].Skip(5).Take(5));
             // Contact 503 has no number.
             Assert.False(lRows.ContainsKey("503"));
+        }
+
+        [Fact]
+        public void AnAccountWithoutContactsGivesNoRowsAndDoesNotFail()
+        {
+            using (var lServer = new TFakeServer(p => Tuple.Create(200, "<contacts><pagination><total_pages>1</total_pages></pagination></contacts>")))
+            {
+                var lDatasource = new TDatasourceIncwo();
+                var lRows = TTestHelpers.ReadAll(lDatasource, "{\"UserName\":\"incwo-user\",\"PassWord\":\"incwo-password\",\"ServerAddress\":\"" + lServer.Url + "1234567\"}", 2, new List<string>());
+
+                Assert.False(lDatasource.Failed);
+                Assert.Empty(lRows);
+            }
         }
 
         [Fact]

@@ -37,9 +37,6 @@ namespace VELVOVIK2017DatasourceIncwo
                 // We're already done.
                 if (aTotal.HasValue && aIndex >= aTotal.Value)
                     return false;
-                // We ran out of records.
-                if (contactIDs != null && _contactCounter >= contactIDs.Count)
-                    return false;
                 try
                 {
                     // Fetched once, on the first batch; _contactCounter then walks through the
@@ -54,6 +51,9 @@ namespace VELVOVIK2017DatasourceIncwo
                     Failed = true; // Abandon import.
                     return false;
                 }
+                // We ran out of records, or there are none.
+                if (_contactCounter >= contactIDs.Count)
+                    return false;
                 try
                 {
                     // Get batches of records.
@@ -327,6 +327,7 @@ namespace VELVOVIK2017DatasourceIncwo
                 HttpWebResponse webResponse = e.Response as HttpWebResponse;
                 FireLogEvent(TDatasourceLogLevelEnum.Error, string.Format(
                         "Http Status Code: {0}", webResponse?.StatusCode));
+                webResponse?.Close();
             }
             return response;
         }
