@@ -157,7 +157,7 @@ namespace VELVOVIK2017
         /// <summary>
         /// Writes the gzip copy next to the source as "&lt;name&gt;.gz". File.Create truncates any
         /// existing file with that name. Hidden files and files that already end in ".gz" are not
-        /// compressed.
+        /// compressed; their own path is returned.
         /// </summary>
         public string CompressFile(FileInfo aUncompressedFileInfo)
         {
@@ -181,6 +181,10 @@ namespace VELVOVIK2017
 
                         FireLogEvent(TLogLevelEnum.Debug, String.Format("Compressed {0} from {1} to {2} bytes.", aUncompressedFileInfo.Name, aUncompressedFileInfo.Length.ToString(), new FileInfo(lCompressedFilePath).Length.ToString()));
                     }
+                }
+                else
+                {
+                    lCompressedFilePath = aUncompressedFileInfo.FullName;
                 }
             }
 
@@ -293,11 +297,11 @@ namespace VELVOVIK2017
                         int lCountProcessed = 0;
                         if (lPostData.Length > 1024)
                         {
-                            lCountProcessed = (int)(lTotalBytesRead / 1024) / (int)(lPostData.Length / 1024) * aRecordCount;
+                            lCountProcessed = (int)(lTotalBytesRead / 1024 * aRecordCount / (lPostData.Length / 1024));
                         }
                         else if (lPostData.Length > 0)
                         {
-                            lCountProcessed = (int)(lTotalBytesRead / lPostData.Length) * aRecordCount;
+                            lCountProcessed = (int)(lTotalBytesRead * aRecordCount / lPostData.Length);
                         }
                         FireProgressInfoEvent(aUpdateReference, aIntegrationGuid, TIntegrationApiStatusEnum.AddingNewRecords, "", aDone + lCountProcessed, aTotal);
                     }
@@ -704,9 +708,10 @@ namespace VELVOVIK2017
                 FireLogEvent(TLogLevelEnum.Debug, "Sending bytes to " + lHttpRequest.RequestUri);
 
                 // Write post body
-                var lHttpStream = lHttpRequest.GetRequestStream();
-                lHttpStream.Write(lRequestByteArray, 0, lRequestByteArray.Length);
-                lHttpStream.Close();
+                using (var lHttpStream = lHttpRequest.GetRequestStream())
+                {
+                    lHttpStream.Write(lRequestByteArray, 0, lRequestByteArray.Length);
+                }
 
                 // Send HTTP request and evaluate response.
                 using (var lResponse = (HttpWebResponse)lHttpRequest.GetResponse())
@@ -720,6 +725,8 @@ namespace VELVOVIK2017
 
                         // Parse result.
                         var lResponseStringAsJson = JsonConvert.DeserializeObject<TIntegrationApiCheckSchedulerResponse>(lRawResponse);
+                        if (!string.IsNullOrEmpty(lResponseStringAsJson.Exception))
+                            throw new Exception(lResponseStringAsJson.Exception);
                         if (lResponseStringAsJson.Tasks.Count() > 0)
                         {
                             // The event fires only when at least one task was returned.
