@@ -46,7 +46,7 @@ namespace VELVOVIK2017Service
                 // continues with the working folder unchanged.
                 try
                 {
-                    string lDirectory = Assembly.GetExecutingAssembly().CodeBase;
+                    string lDirectory = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
                     LogEventViewer(TLogLevelEnum.Error, "AssemblyCodeBase: " + lDirectory);
                     Directory.SetCurrentDirectory(lDirectory);
                     LogEventViewer(TLogLevelEnum.Error, "SetCurrentDirectory(AssemblyCodeBase) ok");
