@@ -181,20 +181,20 @@ namespace VELVOVIK2017DatasourceSuiteCRMOnline
                     do
                     {
                         // The page size is fixed at 500 and does not depend on aRequestSize.
-                        using (WebResponse aListResponse =
+                        using (WebResponse listResponse =
                                GetWebResponse(mSettings.URL + "Api/V8/module/Contacts?page[number]=" + _pageNumber +
                                               "&page[size]=500"))
                         {
                             // A null response, after failed sign-ins or a non-401 error, ends
                             // paging and marks the import as failed.
-                            if (aListResponse != null)
+                            if (listResponse != null)
                             {
-                                using (StreamReader aListStream = new StreamReader(aListResponse.GetResponseStream()))
+                                using (StreamReader listStream = new StreamReader(listResponse.GetResponseStream()))
                                 {
                                     // A body without a "data" key makes items null, so the
                                     // HasValues call throws and the inner catch marks the import
                                     // as failed.
-                                    JToken items = JObject.Parse(aListStream.ReadToEnd())["data"];
+                                    JToken items = JObject.Parse(listStream.ReadToEnd())["data"];
                                     // An empty "data" array is the only normal end of paging, so
                                     // every page is requested until the server returns no
                                     // contacts.
@@ -449,12 +449,12 @@ namespace VELVOVIK2017DatasourceSuiteCRMOnline
 
         {
             // This is the OAuth2 token endpoint that the V8 module requests below rely on.
-            HttpWebRequest httpWebRequest2 =
+            HttpWebRequest httpWebRequest =
                 (HttpWebRequest) WebRequest.Create(mSettings.URL + "Api/access_token"); // for v8 API
 
             // Set type to POST
-            httpWebRequest2.ContentType = "application/json";
-            httpWebRequest2.Method = "POST";
+            httpWebRequest.ContentType = "application/json";
+            httpWebRequest.Method = "POST";
             // The client-credentials grant needs only the id and secret, so no user password is
             // stored in the settings.
             string JsonData = new JavaScriptSerializer().Serialize(new
@@ -465,23 +465,23 @@ namespace VELVOVIK2017DatasourceSuiteCRMOnline
             });
 
             // Write the JSON document into the POST request payload
-            using (StreamWriter sw = new StreamWriter(httpWebRequest2.GetRequestStream()))
+            using (StreamWriter sw = new StreamWriter(httpWebRequest.GetRequestStream()))
                 sw.Write(JsonData);
             try
             {
                 // Only WebException is caught. A reply without "access_token" makes token null and
                 // throws a NullReferenceException, which propagates unchanged.
-                using (StreamReader srr = new StreamReader(httpWebRequest2.GetResponse().GetResponseStream()))
+                using (StreamReader srr = new StreamReader(httpWebRequest.GetResponse().GetResponseStream()))
                 {
                     JToken token = JObject.Parse(srr.ReadToEnd())["access_token"];
                     _accessToken = token.ToString();
                 }
             }
-            catch (WebException ex1)
+            catch (WebException ex)
             {
-                FireLogEvent(TDatasourceLogLevelEnum.llInfo, String.Format("WebException: {0}", ex1.Message));
+                FireLogEvent(TDatasourceLogLevelEnum.llInfo, String.Format("WebException: {0}", ex.Message));
 
-                HttpWebResponse httpResponse = ex1.Response as HttpWebResponse; // HTTPWebException type.
+                HttpWebResponse httpResponse = ex.Response as HttpWebResponse; // HTTPWebException type.
                 if (httpResponse != null)
                 {
                     FireLogEvent(TDatasourceLogLevelEnum.llError,
@@ -501,7 +501,7 @@ namespace VELVOVIK2017DatasourceSuiteCRMOnline
         {
 
             int amountRetries = 0;
-            bool success = true;
+            bool retry = true;
             WebResponse webResponse = null;
             do
             {
@@ -511,9 +511,7 @@ namespace VELVOVIK2017DatasourceSuiteCRMOnline
                 try
                 {
                     webResponse = request.GetResponse();
-                    // Here the flag means "try again", so setting it false ends the loop with the
-                    // response just received.
-                    success = false;
+                    retry = false;
                 }
                 catch (WebException ex)
                 {
@@ -535,12 +533,12 @@ namespace VELVOVIK2017DatasourceSuiteCRMOnline
                         // ends the loop with webResponse still null.
                         if (amountRetries < aRetries)
                         {
-                            success = true;
+                            retry = true;
                             Login();
                         }
                         else
                         {
-                            success = false;
+                            retry = false;
                             FireLogEvent(TDatasourceLogLevelEnum.llInfo,
                                 String.Format("Maximum amount of authorization attempts reached."));
                         }
@@ -549,11 +547,11 @@ namespace VELVOVIK2017DatasourceSuiteCRMOnline
                     {
                         // Any status other than 401 is not retried. The method returns null, and
                         // the caller marks the import as failed.
-                        success = false;
+                        retry = false;
                     }
                     httpResponse.Close();
                 }
-            } while (success);
+            } while (retry);
             return webResponse;
         }
     }
