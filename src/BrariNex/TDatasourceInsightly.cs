@@ -102,13 +102,13 @@ namespace BrariNex
         /// </summary>
         protected void AddDatasourceRowsContacts(List<string[]> aList)
         {
-            string address_url = "https://api.insightly.com/v3.0/Contacts?skip=" + _contactsToSkip + "&top=" + _responseSize;
+            string page_url = "https://api.insightly.com/v3.0/Contacts?skip=" + _contactsToSkip + "&top=" + _responseSize;
             // GetWebResponse fails the import and returns null when the request fails, and the next
             // line then throws; AddDatasourceRows catches that and finishes contacts.
-            WebResponse address_response = GetWebResponse(address_url);
+            WebResponse page_response = GetWebResponse(page_url);
 
-            using (Stream response = address_response.GetResponseStream())
-            using (StreamReader reader = new StreamReader(response))
+            using (Stream page_stream = page_response.GetResponseStream())
+            using (StreamReader reader = new StreamReader(page_stream))
             {
                 JArray all_records = JArray.Parse(reader.ReadToEnd());
                 // HasValues is false for an empty array, which is the only signal that the last
@@ -162,11 +162,11 @@ namespace BrariNex
         /// </summary>
         protected void AddDatasourceRowsOrganizations(List<string[]> aList)
         {
-            string address_url = "https://api.insightly.com/v3.0/Organisations?skip=" + _organisationsToSkip + "&top=" + _responseSize;
-            WebResponse address_response = GetWebResponse(address_url);
+            string page_url = "https://api.insightly.com/v3.0/Organisations?skip=" + _organisationsToSkip + "&top=" + _responseSize;
+            WebResponse page_response = GetWebResponse(page_url);
 
-            using (Stream response = address_response.GetResponseStream())
-            using (StreamReader reader = new StreamReader(response))
+            using (Stream page_stream = page_response.GetResponseStream())
+            using (StreamReader reader = new StreamReader(page_stream))
             {
                 JArray all_records = JArray.Parse(reader.ReadToEnd());
                 if (all_records.HasValues)
@@ -214,11 +214,11 @@ namespace BrariNex
         /// </summary>
         protected void AddDatasourceRowsLeads(List<string[]> aList)
         {
-            string address_url = "https://api.insightly.com/v3.0/Leads?skip=" + _leadsToSkip + "&top=" + _responseSize;
-            WebResponse address_response = GetWebResponse(address_url);
+            string page_url = "https://api.insightly.com/v3.0/Leads?skip=" + _leadsToSkip + "&top=" + _responseSize;
+            WebResponse page_response = GetWebResponse(page_url);
 
-            using (Stream response = address_response.GetResponseStream())
-            using (StreamReader reader = new StreamReader(response))
+            using (Stream page_stream = page_response.GetResponseStream())
+            using (StreamReader reader = new StreamReader(page_stream))
             {
                 JArray all_records = JArray.Parse(reader.ReadToEnd());
                 if (all_records.HasValues)
