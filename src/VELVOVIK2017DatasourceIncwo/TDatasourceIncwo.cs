@@ -69,25 +69,25 @@ namespace VELVOVIK2017DatasourceIncwo
                             // releases the connection.
                             using (Stream stream = response.GetResponseStream())
                             {
-                                XElement recordXDocument = XDocument.Load(stream).Element("contact");
+                                XElement contact = XDocument.Load(stream).Element("contact");
                                 // Get the data we want.
-                                string fullname = (string)recordXDocument.Element("first_last_name");
-                                string type = (string)recordXDocument.Element("contact_type");
-                                string organization = (string)recordXDocument.Element("firm_name");
+                                string fullname = (string)contact.Element("first_last_name");
+                                string type = (string)contact.Element("contact_type");
+                                string organization = (string)contact.Element("firm_name");
                                 string email;
                                 try
                                 {
                                     // Single throws on zero or several matches, so a contact with
                                     // no item of type 27, or with two of them, falls through to
                                     // type 28 and then to an empty email.
-                                    email = recordXDocument.Descendants("contact_items").Descendants("contact_item")
+                                    email = contact.Descendants("contact_items").Descendants("contact_item")
                                         .Where(item => ((int)item.Element("type_id")) == 27).Single().Element("value").Value;
                                 }
                                 catch
                                 {
                                     try
                                     {
-                                        email = recordXDocument.Descendants("contact_items").Descendants("contact_item")
+                                        email = contact.Descendants("contact_items").Descendants("contact_item")
                                         .Where(item => ((int)item.Element("type_id")) == 28).Single().Element("value").Value;
                                     }
                                     catch
@@ -101,7 +101,7 @@ namespace VELVOVIK2017DatasourceIncwo
                                     // Same rule for addresses: exactly one address of type 21 is
                                     // taken first, otherwise exactly one of type 20 or 22; any
                                     // missing element also lands in the fallback.
-                                    XElement address = recordXDocument.Descendants("contact_addresses").Descendants("contact_address")
+                                    XElement address = contact.Descendants("contact_addresses").Descendants("contact_address")
                                         .Where(item => ((int)item.Element("address_type")) == 21).Single();
                                     address1 = address.Element("street_address").Value;
                                     address2 = address.Element("street_address2").Value;
@@ -112,7 +112,7 @@ namespace VELVOVIK2017DatasourceIncwo
                                 {
                                     try
                                     {
-                                        XElement address = recordXDocument.Descendants("contact_addresses").Descendants("contact_address")
+                                        XElement address = contact.Descendants("contact_addresses").Descendants("contact_address")
                                         .Where(item => ((int)item.Element("address_type")) == 20 || ((int)item.Element("address_type")) == 22).Single();
                                         address1 = address.Element("street_address").Value;
                                         address2 = address.Element("street_address2").Value;
@@ -127,7 +127,7 @@ namespace VELVOVIK2017DatasourceIncwo
                                         // With no usable address, the contact-level country
                                         // element is used, which is null if absent; ContactRecords
                                         // turns that into "".
-                                        country = (string)recordXDocument.Element("country");
+                                        country = (string)contact.Element("country");
                                     }
                                 }
                                 //Phone numbers
@@ -136,7 +136,7 @@ namespace VELVOVIK2017DatasourceIncwo
                                     // Only items with type_id 24, 88, 554 or 23 become rows. A
                                     // contact with several numbers yields one row per non-empty
                                     // number, all sharing the same id and details.
-                                    foreach(string phonenumber in recordXDocument.Descendants("contact_items").Descendants("contact_item")
+                                    foreach(string phonenumber in contact.Descendants("contact_items").Descendants("contact_item")
                                         .Where(item => ((int)item.Element("type_id")) == 24 || ((int)item.Element("type_id")) == 88 || ((int)item.Element("type_id")) == 554 || ((int)item.Element("type_id")) == 23)
                                         .Select(item => item.Element("value").Value))
                                     {
@@ -284,13 +284,13 @@ namespace VELVOVIK2017DatasourceIncwo
                     using (Stream stream = response.GetResponseStream())
                     {
                         XDocument xdoc = XDocument.Load(stream);
-                        var contactids = xdoc.Element("contacts").Elements("contact").Select(x => x.Element("id").Value);
+                        var pageContactIDs = xdoc.Element("contacts").Elements("contact").Select(x => x.Element("id").Value);
                         // The IDs of every page are collected.
-                        contactIDs.AddRange(contactids);
+                        contactIDs.AddRange(pageContactIDs);
                         if(_pageCounter == 1)
                         {
                             // The total page count is read from the first page.
-                            pages = (int)xdoc.Element("contacts").Elements("pagination").Select(c => c).Single().Element("total_pages");
+                            pages = (int)xdoc.Element("contacts").Elements("pagination").Single().Element("total_pages");
                         }
                     }
                     _pageCounter++; // For next batch.
@@ -310,15 +310,15 @@ namespace VELVOVIK2017DatasourceIncwo
         /// </summary>
         protected WebResponse incwoWebRequest(string aUrl, int aRetries = 3)
         {
-            HttpWebRequest RequestContacts = (HttpWebRequest)WebRequest.Create(aUrl);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(aUrl);
             // Credentials go with every request as a Basic header rather than through a credential
             // cache, so no 401 challenge round trip is needed.
-            RequestContacts.Headers.Add("Authorization", "Basic " + _basicAuthHeader);
-            RequestContacts.Method = "GET";
+            request.Headers.Add("Authorization", "Basic " + _basicAuthHeader);
+            request.Method = "GET";
             WebResponse response = null;
             try
             {
-                response = RequestContacts.GetResponse();
+                response = request.GetResponse();
             }
             catch (WebException e)
             {
