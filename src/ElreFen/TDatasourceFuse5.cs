@@ -483,8 +483,7 @@ namespace ElreFen
                         JToken lData = JToken.Parse(lContent);
                         if (lData != null)
                         {
-                            Fuse5ApiResponse lApiResponse = lData.ToObject<Fuse5ApiResponse>();
-                            return lApiResponse;
+                            return lData.ToObject<Fuse5ApiResponse>();
                         }
                     }
                 }
