@@ -167,7 +167,6 @@ namespace VELVOVIK2017
 
             using (FileStream lSourceFileStream = aUncompressedFileInfo.OpenRead())
             {
-                FileAttributes fileAttributes = File.GetAttributes(aUncompressedFileInfo.FullName);
                 if ((File.GetAttributes(aUncompressedFileInfo.FullName)
                         & FileAttributes.Hidden) != FileAttributes.Hidden
                 && aUncompressedFileInfo.Extension != ".gz")
@@ -477,7 +476,6 @@ namespace VELVOVIK2017
                     FireLogEvent(TLogLevelEnum.Error, "Certificate validation to " + aURI + " failed. SslPolicyError=" + aSslPolicyError);
                     return false;
                 };
-                lHttpRequest.ContentLength = lByteArray.Length;
                 // -1 is an infinite timeout, so a server that never answers blocks this thread
                 // indefinitely. Long server-side operations depend on this.
                 lHttpRequest.Timeout = -1;
@@ -489,7 +487,6 @@ namespace VELVOVIK2017
                 }
                 using (var lResponse = (HttpWebResponse)lHttpRequest.GetResponse())
                 {
-                    var lStatus = String.Format("\"{0}\" responds with status code={1}", aURI, lResponse.StatusCode);
                     using (var lResponseStream = new StreamReader(lResponse.GetResponseStream()))
                     {
                         var lResponseString = lResponseStream.ReadToEnd();
@@ -724,13 +721,13 @@ namespace VELVOVIK2017
                         FireLogEvent(TLogLevelEnum.Debug, string.Format("Response content from {0}: {1}", lResponse.ResponseUri, lRawResponse));
 
                         // Parse result.
-                        var lResponseStringAsJson = JsonConvert.DeserializeObject<TIntegrationApiCheckSchedulerResponse>(lRawResponse);
-                        if (!string.IsNullOrEmpty(lResponseStringAsJson.Exception))
-                            throw new Exception(lResponseStringAsJson.Exception);
-                        if (lResponseStringAsJson.Tasks.Count() > 0)
+                        var lSchedulerResponse = JsonConvert.DeserializeObject<TIntegrationApiCheckSchedulerResponse>(lRawResponse);
+                        if (!string.IsNullOrEmpty(lSchedulerResponse.Exception))
+                            throw new Exception(lSchedulerResponse.Exception);
+                        if (lSchedulerResponse.Tasks.Count() > 0)
                         {
                             // The event fires only when at least one task was returned.
-                            FireUpdateTasksEvent(lResponseStringAsJson.Tasks);
+                            FireUpdateTasksEvent(lSchedulerResponse.Tasks);
                         }
                     }
                 }
@@ -995,9 +992,9 @@ namespace VELVOVIK2017
             mAuthorization.SecurityToken = aSecurityToken;
             mAuthorization.SecurityTokenExpirationTime = aSecurityTokenExpirationTime;
         }
-        public void SetIntegrationApiUrl(string aHost)
+        public void SetIntegrationApiUrl(string aIntegrationApiUrl)
         {
-            mIntegrationApiUrl = aHost;
+            mIntegrationApiUrl = aIntegrationApiUrl;
         }
         /// <summary>
         /// The token expiration time is not checked here, only that the URL, tenant and token are
