@@ -70,7 +70,6 @@ namespace BravaLor.Datasources.PerfectViewOnline.RUS2015
                 _settings.ApplicationUrl = constDefaultApplicationUrl;
             }
 
-            _settings = Settings;
             _pvApi = new PerfectView();
             _pvApi.Url = _settings.ApiUrl;
             _pvApiCredentials = new ApiCredentials();
@@ -105,14 +104,13 @@ namespace BravaLor.Datasources.PerfectViewOnline.RUS2015
         {
             if (_pvApi != null)
             {
-                Int16 apiLimit = constApiLimit;
                 // Several pages may be fetched per call when Portion exceeds the page size, e.g.
                 // Portion 120 takes three pages of 50.
                 while (_unprocessedData.Count < Portion && !_finishedDownloading)
                 {
                     fireLog(DatasourceLogLevel.Info, String.Format("API RelationGetTelephoneBook_V2() page={0}, set={1}", this._pagingPage, constApiLimit));
 
-                    nl.perfectview.api.RelationGetTelephoneBookResult result = _pvApi.RelationGetTelephoneBook_V2(_pvApiCredentials, _pagingPage, apiLimit);
+                    nl.perfectview.api.RelationGetTelephoneBookResult result = _pvApi.RelationGetTelephoneBook_V2(_pvApiCredentials, _pagingPage, constApiLimit);
                     if (result.Result.Succeeded)
                     {
                         TelephoneBookEntry[] data = result.TelephoneBookEntries;
@@ -121,7 +119,7 @@ namespace BravaLor.Datasources.PerfectViewOnline.RUS2015
                         {
                             // A short page ends downloading without an extra request; a full last
                             // page costs one more call that returns nothing.
-                            if (data.Count() < apiLimit) _finishedDownloading = true;
+                            if (data.Count() < constApiLimit) _finishedDownloading = true;
                             _progress += data.Count();
                             _unprocessedData.AddRange(data);
                             _pagingPage++;
