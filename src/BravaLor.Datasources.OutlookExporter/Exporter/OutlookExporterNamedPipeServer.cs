@@ -44,23 +44,23 @@ namespace BravaLor.Datasources.OutlookExporter.Exporter
                 switch (evt.Event)
                 {
                     case OutlookExporterEventType.AddressBooksCompleted:
-                        var resp2 = JsonConvert.DeserializeObject<OutlookExporterAddressBooksCompletedResponse>(e.Message);
-                        fireAddressBooksCompleted(resp2.Id, resp2.AddressBooks);
+                        var addressBooksCompleted = JsonConvert.DeserializeObject<OutlookExporterAddressBooksCompletedResponse>(e.Message);
+                        fireAddressBooksCompleted(addressBooksCompleted.Id, addressBooksCompleted.AddressBooks);
                         break;
 
                     case OutlookExporterEventType.ExportProgress:
-                        var resp3 = JsonConvert.DeserializeObject<OutlookExporterExportProgressEvent>(e.Message);
-                        fireExportProgress(resp3.Id, resp3.Index, resp3.Total);
+                        var exportProgress = JsonConvert.DeserializeObject<OutlookExporterExportProgressEvent>(e.Message);
+                        fireExportProgress(exportProgress.Id, exportProgress.Index, exportProgress.Total);
                         break;
                     
                     case OutlookExporterEventType.ExportCompleted:
-                        var resp4 = JsonConvert.DeserializeObject<OutlookExporterExportCompletedEvent>(e.Message);
-                        fireExportCompleted(resp4.Id, resp4.ExportFile);
+                        var exportCompleted = JsonConvert.DeserializeObject<OutlookExporterExportCompletedEvent>(e.Message);
+                        fireExportCompleted(exportCompleted.Id, exportCompleted.ExportFile);
                         break;
 
                     case OutlookExporterEventType.ExportFailed:
-                        var resp5 = JsonConvert.DeserializeObject<OutlookExporterExportFailedEvent>(e.Message);
-                        fireExportFailed(resp5.Id, resp5.FailReason);
+                        var exportFailed = JsonConvert.DeserializeObject<OutlookExporterExportFailedEvent>(e.Message);
+                        fireExportFailed(exportFailed.Id, exportFailed.FailReason);
                         break;
 
                     default:

@@ -80,10 +80,10 @@ namespace BravaLor.Datasources.OutlookExporter.NamedPipes.Client
 
                 _pipeClient.Connect(timeout);
             }
-            catch (TimeoutException exTimoeut)
+            catch (TimeoutException exTimeout)
             {
                 fireLog(DatasourceLogLevel.Warn,
-                    string.Format("TimeoutException occured. message={0}", exTimoeut.Message));
+                    string.Format("TimeoutException occured. message={0}", exTimeout.Message));
             }
             catch (Exception ex)
             {
