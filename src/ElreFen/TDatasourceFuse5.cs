@@ -507,10 +507,10 @@ namespace ElreFen
                     // Only 408, 500, 502 and 504 are retried, at most three times. The waits are
                     // 1, 10 and 60 seconds, so the worst case is four attempts and 71 seconds of
                     // sleep plus the timeouts. Any other status fails at once.
-                    if (((lStatusCode == 408)
-                      || (lStatusCode == 500)
-                      || (lStatusCode == 502)
-                      || (lStatusCode == 504))
+                    if (((lStatusCode == (int)HttpStatusCode.RequestTimeout)
+                      || (lStatusCode == (int)HttpStatusCode.InternalServerError)
+                      || (lStatusCode == (int)HttpStatusCode.BadGateway)
+                      || (lStatusCode == (int)HttpStatusCode.GatewayTimeout))
                       && (aRetries < 3))
                     {
                         if (aRetries == 0)
