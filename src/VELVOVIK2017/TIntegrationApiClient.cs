@@ -476,9 +476,9 @@ namespace VELVOVIK2017
                     FireLogEvent(TLogLevelEnum.Error, "Certificate validation to " + aURI + " failed. SslPolicyError=" + aSslPolicyError);
                     return false;
                 };
-                // -1 is an infinite timeout, so a server that never answers blocks this thread
+                // With an infinite timeout a server that never answers blocks this thread
                 // indefinitely. Long server-side operations depend on this.
-                lHttpRequest.Timeout = -1;
+                lHttpRequest.Timeout = Timeout.Infinite;
                 lHttpRequest.ContentLength = lByteArray.Length;
                 using (var lPostStream = lHttpRequest.GetRequestStream())
                 {
